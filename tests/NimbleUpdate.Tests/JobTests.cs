@@ -115,6 +115,15 @@ namespace NimbleUpdate.Tests
         }
 
         [Fact]
+        public void NoPathReturns2()
+        {
+            int code;
+            string output = RunAndRead(out code, "-z", Zip("app.zip", ("one.txt", Text("1"))));
+            Assert.Equal(2, code);
+            Assert.Contains("No Path specified", output);
+        }
+
+        [Fact]
         public void ZipOnDiskFillsPathAndKeepsOldFiles()
         {
             string zip = Zip("app.zip", ("one.txt", Text("1")), ("two.txt", Text("2")));

@@ -28,7 +28,10 @@ namespace Nimble.Utils
 
         public static void ConsoleError(Exception ex, string message)
         {
-            Log.WriteLine(ex, message);
+            if (ex != null)
+                Log.WriteLine(ex, message);
+            else
+                Log.WriteLine(message);
             Console.ForegroundColor = ConsoleColor.Red;
             Console.WriteLine(message);
             Console.ResetColor();
