@@ -71,7 +71,7 @@ namespace GrabAndRun
         {
             int retval = 0;
             string tmp = TempFileName;
-            string target = Path.Combine(LocalPath, Path.GetFileName(TargetFileName));
+            string target = Path.Combine(LocalPath, Path.GetFileName(TargetFileName ?? IOUtils.GetInternetFileName(Url)));
             try
             {
                 File.Copy(tmp, target, true);

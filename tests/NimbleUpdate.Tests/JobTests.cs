@@ -163,6 +163,17 @@ namespace NimbleUpdate.Tests
         }
 
         [Fact]
+        public void DownloadOnlyStoresTheFileUnderTheUrlsName()
+        {
+            string root;
+            using (Serve(new Dictionary<string, byte[]> { { "notes.txt", Text("notes") } }, out root))
+            {
+                Assert.Equal(0, Run("-u", root + "notes.txt", "-p", dir));
+            }
+            Assert.Equal("notes", File.ReadAllText(Path.Combine(dir, "notes.txt")));
+        }
+
+        [Fact]
         public void StartsFirstExeWithArgs_FailedLaunchReturns32()
         {
             string inner = Zip("inner.zip", ("started.txt", Text("started")));
