@@ -165,11 +165,16 @@ namespace GrabAndRun
                     {
                         throw new IOException(string.Format("Zip entry '{0}' lies outside the folder {1}", theEntry.Name, temp_root));
                     }
+                    if (theEntry.IsDirectory)
+                    {
+                        continue;
+                    }
 
                     if (String.IsNullOrEmpty(TargetFileName) && Path.GetExtension(filename).ToLower() == ".exe") // if a specific exe doesn't have a path or filename, the first .exe we see
                     {
                         TargetFileName = Path.Combine(LocalPath, Path.GetFileName(filename));
                     }
+                    IOUtils.EnsurePathExists(filename, true);
                     using (FileStream streamWriter = File.Create(filename))
                     {
                         files.Add(filename);

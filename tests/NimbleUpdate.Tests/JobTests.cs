@@ -126,7 +126,9 @@ namespace NimbleUpdate.Tests
         [Fact]
         public void ZipOnDiskFillsPathAndKeepsOldFiles()
         {
-            string zip = Zip("app.zip", ("one.txt", Text("1")), ("two.txt", Text("2")));
+            // two.txt lies in a folder that has an entry of its own; it is copied into the path without that folder
+            string folder = "nimble-" + Guid.NewGuid() + "/";
+            string zip = Zip("app.zip", ("one.txt", Text("1")), (folder, new byte[0]), (folder + "two.txt", Text("2")));
             string target = Directory.CreateDirectory(Path.Combine(dir, "out")).FullName;
             Assert.Equal(0, Run("-z", zip, "-p", target));
             File.WriteAllText(Path.Combine(target, "one.txt"), "old");
@@ -138,6 +140,7 @@ namespace NimbleUpdate.Tests
             Assert.Matches(@"one\.txt\.\d{14}$", kept);
             Assert.Equal("old", File.ReadAllText(kept));
             Assert.Single(Directory.GetFiles(target, "two.txt.2*"));
+            Directory.Delete(Path.Combine(Path.GetTempPath(), folder), true);
         }
 
         [Fact]

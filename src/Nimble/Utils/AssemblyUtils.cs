@@ -80,7 +80,7 @@ namespace Nimble.Utils
                 outputFilename = System.IO.Path.Combine(directory, filename);
                 string resultFilename = outputFilename;
                 System.IO.FileInfo fileToDecompress = new System.IO.FileInfo(outputFilename);
-                using (System.IO.FileStream compressedFileStream = fileToDecompress.OpenWrite())
+                using (System.IO.FileStream compressedFileStream = fileToDecompress.Create())
                 {
                     // Copy the resource stream into the output file.
                     byte[] buffer = new byte[4096];
