@@ -75,19 +75,18 @@ namespace Nimble.Utils
             {
                 throw new System.ArgumentException("No such resource -- " + filename);
             }
-            using (System.IO.Stream royStream = a.GetManifestResourceStream(resourceName))
+            using (System.IO.Stream resourceStream = a.GetManifestResourceStream(resourceName))
             {
                 outputFilename = System.IO.Path.Combine(directory, filename);
-                string resultFilename = outputFilename;
-                System.IO.FileInfo fileToDecompress = new System.IO.FileInfo(outputFilename);
-                using (System.IO.FileStream compressedFileStream = fileToDecompress.Create())
+                System.IO.FileInfo outputFile = new System.IO.FileInfo(outputFilename);
+                using (System.IO.FileStream outputStream = outputFile.Create())
                 {
                     // Copy the resource stream into the output file.
                     byte[] buffer = new byte[4096];
                     int numRead;
-                    while ((numRead = royStream.Read(buffer, 0, 4096)) > 0)
+                    while ((numRead = resourceStream.Read(buffer, 0, buffer.Length)) > 0)
                     {
-                        compressedFileStream.Write(buffer, 0, numRead);
+                        outputStream.Write(buffer, 0, numRead);
                     }
                 }
             }
