@@ -30,15 +30,14 @@ namespace Nimble.Utils
             return libs[shortName];
         }
 
-        private static System.Reflection.Assembly LoadAssembly(string relevantName)
+        private static System.Reflection.Assembly LoadAssembly(string resourceName)
         {
-            using (Stream ms = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(relevantName))
+            using (Stream ms = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(resourceName))
             {
                 using (BinaryReader br = new BinaryReader(ms))
                 {
                     byte[] buffer = br.ReadBytes((int)ms.Length);
-                    System.Reflection.Assembly lib = System.Reflection.Assembly.Load(buffer);
-                    return lib;
+                    return System.Reflection.Assembly.Load(buffer);
                 }
             }
         }
