@@ -109,14 +109,13 @@ namespace GrabAndRun
 
         internal int Wait()
         {
-            bool move_target = false;
             int retval = 0;
 
             // If the target is currently running, rename its file so it can be replaced
-            Process[] app = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(TargetFileName));
-            if (app.Length > 0)
+            Process[] processes = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(TargetFileName));
+            if (processes.Length > 0)
             {
-                foreach (Process p in app)
+                foreach (Process p in processes)
                 {
                     if (p.MainModule.FileName.ToLowerInvariant() == TargetFileName.ToLowerInvariant())
                     {
@@ -125,7 +124,6 @@ namespace GrabAndRun
                             if (File.Exists(TargetFileName))
                             {
                                 File.Move(TargetFileName, TargetFileName + "." + DateTime.Now.ToString("yyyyMMddHHmmss"));
-                                move_target = true;
                             }
                         }
                         catch (Exception e)
